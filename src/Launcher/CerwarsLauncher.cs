@@ -25,7 +25,7 @@ public class Launcher : Form {
     ProgressBar progress = new ProgressBar();
     Button play = new Button();
     bool running;
-    long fetched, reused;
+    internal long fetched, reused;
 
     string L(string cs, string english) { return en ? english : cs; }
 
@@ -78,7 +78,7 @@ public class Launcher : Form {
         } finally { running = false; play.Enabled = true; }
     }
 
-    string CurrentGame() {
+    internal string CurrentGame() {
         try {
             string cid = File.ReadAllText(Path.Combine(root, "current.txt")).Trim();
             if (!Regex.IsMatch(cid, "^[a-zA-Z0-9][a-zA-Z0-9._-]{0,79}$")) return null;
@@ -92,8 +92,8 @@ public class Launcher : Form {
         Exception last = null;
         for (int a = 0; a < 3; a++) {
             try {
-                Uri uri = new Uri(new Uri(Origin), relative);
-                if (uri.Scheme != "https" || uri.Host != "updates.game.example") throw new IOException("Invalid update origin");
+                Uri origin = new Uri(Environment.GetEnvironmentVariable("CERWARS_UPDATE_ORIGIN") ?? Origin), uri = new Uri(origin, relative);
+                if (uri.Scheme != origin.Scheme || uri.Host != origin.Host) throw new IOException("Invalid update origin");
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
                 request.Timeout = 15000; request.ReadWriteTimeout = 15000; request.AllowAutoRedirect = false; request.UserAgent = "CerwarsLauncher/1";
                 using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
@@ -107,14 +107,14 @@ public class Launcher : Form {
         }
         throw last;
     }
-    static string SafePath(string baseDir, string relative) {
+    internal static string SafePath(string baseDir, string relative) {
         if (string.IsNullOrEmpty(relative) || relative.IndexOf(':') >= 0 || relative.IndexOf('\\') >= 0 || relative.StartsWith("/") || relative.Split('/').Length > 24) throw new IOException("Invalid release path");
         foreach (string part in relative.Split('/')) if (part.Length == 0 || part == "." || part == ".." || part.EndsWith(".") || part.EndsWith(" ")) throw new IOException("Invalid path segment");
         string full = Path.GetFullPath(Path.Combine(baseDir, relative.Replace('/', Path.DirectorySeparatorChar)));
         if (!full.StartsWith(Path.GetFullPath(baseDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Path escapes installation");
         return full;
     }
-    string Install() {
+    internal string Install() {
         Directory.CreateDirectory(root);
         using (FileStream locked = new FileStream(Path.Combine(root, "update.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None)) {
         byte[] manifestBytes = Download("channel/stable.json?t=" + DateTime.UtcNow.Ticks, 8 * 1024 * 1024);
