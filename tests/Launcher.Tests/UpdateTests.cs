@@ -30,12 +30,14 @@ public class UpdateTests : IDisposable {
     static Launcher Open() { Launcher launcher = new Launcher(); IntPtr statusNeedsAHandle = launcher.Handle; return launcher; }
     string Current() { return File.ReadAllText(Path.Combine(install, "current.txt")); }
 
-    [Fact] public void InstallsThenReusesThenDownloadsOnlyTheChangedChunk() {
+    [Fact] public void InstallsRepairsThenReusesThenDownloadsOnlyTheChangedChunk() {
         Publish("1.0");
         using (Launcher first = Open()) {
             Assert.Equal(Path.Combine(install, "versions", "1.0", "Cerwars.exe"), first.Install());
             foreach (string file in new[] { "Cerwars.exe", "data/pack.bin" }) Assert.Equal(File.ReadAllBytes(Path.Combine(release, file)), File.ReadAllBytes(Path.Combine(install, "versions", "1.0", file)));
             Assert.Equal("1.0", Current()); Assert.Equal(4, Directory.GetFiles(Path.Combine(install, "chunks")).Length); Assert.Equal(0, first.reused);
+            File.WriteAllText(Path.Combine(install, "versions", "1.0", "data", "pack.bin"), "damaged");
+            Assert.Equal(Path.Combine(install, "versions", "1.0", "Cerwars.exe"), first.Install());
         }
         using (Launcher again = Open()) {
             Assert.Equal(Path.Combine(install, "versions", "1.0", "Cerwars.exe"), again.Install());
