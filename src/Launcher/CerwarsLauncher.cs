@@ -64,9 +64,7 @@ public class Launcher : Form {
         if (running) return; running = true; play.Enabled = false;
         try {
             string exe = await Task.Run<string>(() => Install());
-            string psi = exe;
-            ProcessStartInfo si = new ProcessStartInfo(psi); si.WorkingDirectory = Path.GetDirectoryName(psi);
-            Process.Start(si);
+            Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe) });
             running = false; Close();
         } catch (Exception e) {
             info.Text = L("Aktualizace se nezdařila: ", "Update failed: ") + e.Message;
