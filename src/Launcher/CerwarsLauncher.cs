@@ -162,12 +162,11 @@ public class Launcher : Form {
             }
             if (new FileInfo(target).Length != entry.bytes || FileHash(target) != entry.sha256) throw new IOException("File SHA256 mismatch: " + entry.path);
         }
-        string destination = final;
         if (Directory.Exists(final)) Directory.Move(final, final + "-" + DateTime.UtcNow.Ticks);
-        Directory.Move(staging, destination);
-        string cid = Path.GetFileName(destination), cf = Path.Combine(root, "current.txt"), tmp2 = cf + ".tmp";
+        Directory.Move(staging, final);
+        string cid = Path.GetFileName(final), cf = Path.Combine(root, "current.txt"), tmp2 = cf + ".tmp";
         File.WriteAllText(tmp2, cid); if (File.Exists(cf)) File.Replace(tmp2, cf, cf + ".previous"); else File.Move(tmp2, cf);
-        return Path.Combine(destination, "Cerwars.exe");
+        return Path.Combine(final, "Cerwars.exe");
         }
     }
     static bool ValidHash(string s) { return s != null && Regex.IsMatch(s, "^[0-9a-f]{64}$"); }
