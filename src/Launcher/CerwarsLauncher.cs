@@ -164,8 +164,8 @@ public class Launcher : Form {
         }
         if (Directory.Exists(final)) Directory.Move(final, final + "-" + DateTime.UtcNow.Ticks);
         Directory.Move(staging, final);
-        string cid = Path.GetFileName(final), cf = Path.Combine(root, "current.txt"), tmp2 = cf + ".tmp";
-        File.WriteAllText(tmp2, cid); if (File.Exists(cf)) File.Replace(tmp2, cf, cf + ".previous"); else File.Move(tmp2, cf);
+        string cf = Path.Combine(root, "current.txt"), tmp2 = cf + ".tmp";
+        File.WriteAllText(tmp2, release.version); if (File.Exists(cf)) File.Replace(tmp2, cf, cf + ".previous"); else File.Move(tmp2, cf);
         return Path.Combine(final, "Cerwars.exe");
         }
     }
